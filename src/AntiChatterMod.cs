@@ -1,6 +1,5 @@
 using AntiChatter.Config;
 using AntiChatter.Core;
-using AntiChatter.Hook;
 using AntiChatter.Localization;
 using AntiChatter.UI;
 using HarmonyLib;
@@ -9,6 +8,8 @@ using O5Kit;
 using System;
 using System.Globalization;
 using UnityEngine;
+
+[assembly: MelonInfo(typeof(AntiChatter.AntiChatterMod), "AntiChatter", AntiChatter.AntiChatterMod.ModVersion)]
 
 namespace AntiChatter;
 
