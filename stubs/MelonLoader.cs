@@ -35,7 +35,10 @@ namespace MelonLoader
         /// <summary>Every loaded mod, so <see cref="Melon{T}"/> can find its own.</summary>
         internal static readonly List<MelonMod> Loaded = new();
 
-        public MelonLogger.Instance LoggerInstance { get; private set; } = null!;
+        /// <summary>Named after the mod's class until the loader names it from MelonInfo.</summary>
+        protected MelonMod() => LoggerInstance = new MelonLogger.Instance(GetType().Name);
+
+        public MelonLogger.Instance LoggerInstance { get; private set; }
         public Harmony HarmonyInstance { get; private set; } = null!;
 
         public virtual void OnInitializeMelon()
