@@ -281,6 +281,7 @@ public class scrController : ADOBase
     public void UpdateInput()
     {
         if (!AsyncInputManager.isActive) return;
+        if (RDInput.keyboardInput.MainIgnoreActive(ButtonState.Down) > 0) frameOnLastInput = Time.frameCount;
         AsyncInputManager.keyDownMask.Clear();
         AsyncInputManager.keyUpMask.Clear();
         while (AsyncInputManager.keyQueue.TryDequeue(out var e))

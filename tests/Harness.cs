@@ -46,7 +46,6 @@ internal static class Harness
     /// <summary>A new level, default settings, no input or filter state, a fresh panel, and a later clock.</summary>
     public static void Reset(bool async = true)
     {
-        _ = Mod;
         if (AsyncInputManager.isActive != async) AsyncInputManager.ToggleHook();
         AsyncInputManager.ClearKeys();
         foreach (var key in Enum.GetValues<KeyCode>()) UnityEngine.Input.SetKey(key, false);
