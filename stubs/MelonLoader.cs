@@ -16,18 +16,16 @@ namespace MelonLoader
     [AttributeUsage(AttributeTargets.Assembly)]
     public sealed class MelonInfoAttribute : Attribute
     {
-        public MelonInfoAttribute(Type type, string name, string version, string? author = null)
+        public MelonInfoAttribute(Type type, string name, string version)
         {
             SystemType = type;
             Name = name;
             Version = version;
-            Author = author;
         }
 
         public Type SystemType { get; }
         public string Name { get; }
         public string Version { get; }
-        public string? Author { get; }
     }
 
     public abstract class MelonMod
@@ -211,10 +209,7 @@ namespace MelonLoader
         internal MelonPreferences_Entry(string identifier, T defaultValue) : base(identifier)
         {
             _value = defaultValue;
-            DefaultValue = defaultValue;
         }
-
-        public T DefaultValue { get; }
 
         /// <summary>Raised with the old and new value whenever the value changes.</summary>
         public MelonEvent<T, T> OnEntryValueChanged { get; } = new();
