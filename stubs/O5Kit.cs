@@ -60,12 +60,12 @@ namespace O5Kit.Core
         public void Dispose() => Tooltip.Hide();
     }
 
-    /// <summary>Outlines are drawn at the canvas scale; without drawing, only the scale is kept.</summary>
+    /// <summary>Outlines are drawn at the canvas scale; nothing is drawn here, so a tick does nothing.</summary>
     public sealed class O5Shapes
     {
-        public float ScaleFactor { get; private set; } = 1f;
-
-        public void Tick(float scaleFactor) => ScaleFactor = scaleFactor;
+        public void Tick(float scaleFactor)
+        {
+        }
     }
 
     /// <summary>One text box that shows the hovered control's tooltip on top of the canvas.</summary>

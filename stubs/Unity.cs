@@ -16,7 +16,6 @@ namespace UnityEngine
 
         public string name { get; set; } = string.Empty;
         internal bool destroyed;
-        internal bool keptOnLoad;
 
         protected Object() => Live.Add(this);
 
@@ -35,7 +34,10 @@ namespace UnityEngine
             Live.Remove(this);
         }
 
-        public static void DontDestroyOnLoad(Object o) => o.keptOnLoad = true;
+        /// <summary>The stand-in never unloads a scene by itself, so every object already stays.</summary>
+        public static void DontDestroyOnLoad(Object o)
+        {
+        }
 
         /// <summary>Live components of type T on active objects, in creation order.</summary>
         public static T[] FindObjectsOfType<T>() where T : Object =>
@@ -133,8 +135,6 @@ namespace UnityEngine
         }
 
         public Transform GetChild(int index) => _children[index];
-
-        public int GetSiblingIndex() => parent == null ? 0 : parent._children.IndexOf(this);
 
         /// <summary>Moves this object to the end of its parent's children, i.e. drawn on top.</summary>
         public void SetAsLastSibling()
