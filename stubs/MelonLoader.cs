@@ -148,27 +148,30 @@ namespace MelonLoader
         /// </summary>
         public static void Load()
         {
+            var values = ReadFile();
             foreach (var category in Categories)
             {
                 foreach (var entry in category.Entries)
                 {
-                    if (ReadValue(category.Identifier, entry.Identifier) is string text) entry.ValueText = text;
+                    if (values.TryGetValue((category.Identifier, entry.Identifier), out string? text)) entry.ValueText = text;
                 }
             }
         }
 
-        internal static string? ReadValue(string category, string key)
+        /// <summary>Every value in the file, by category and key; empty when there is no file.</summary>
+        internal static Dictionary<(string category, string key), string> ReadFile()
         {
-            if (!File.Exists(FilePath)) return null;
+            var values = new Dictionary<(string, string), string>();
+            if (!File.Exists(FilePath)) return values;
             string? section = null;
             foreach (string raw in File.ReadAllLines(FilePath))
             {
                 string line = raw.Trim();
                 if (line.StartsWith('[') && line.EndsWith(']')) section = line[1..^1].Trim();
                 int eq = line.IndexOf('=');
-                if (section == category && eq > 0 && line[..eq].Trim() == key) return line[(eq + 1)..].Trim().Trim('"');
+                if (section != null && eq > 0) values[(section, line[..eq].Trim())] = line[(eq + 1)..].Trim().Trim('"');
             }
-            return null;
+            return values;
         }
     }
 
@@ -184,7 +187,7 @@ namespace MelonLoader
         public MelonPreferences_Entry<T> CreateEntry<T>(string identifier, T default_value, string? display_name = null)
         {
             var entry = new MelonPreferences_Entry<T>(identifier, default_value);
-            if (MelonPreferences.ReadValue(Identifier, identifier) is string text) entry.ValueText = text;
+            if (MelonPreferences.ReadFile().TryGetValue((Identifier, identifier), out string? text)) entry.ValueText = text;
             Entries.Add(entry);
             return entry;
         }
