@@ -1,9 +1,11 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using AntiChatter.Config;
 using AntiChatter.Core;
 using AntiChatter.Localization;
 using AntiChatter.UI;
+using MelonLoader;
 using O5Kit.Input;
 using UnityEngine;
 using Xunit;
@@ -24,6 +26,15 @@ public class RuleTests
         Frame(205);
         Assert.Equal(1, InputDebounceManager.PendingEarlyHoldReleaseCount);
         return floor;
+    }
+
+    /// <summary>A new frame with the key down or up, then the game's sync query of one state of it.</summary>
+    private static bool AskSync(KeyCode key, bool down, ButtonState state)
+    {
+        Time.frameCount++;
+        UnityEngine.Input.EndFrame();
+        UnityEngine.Input.SetKey(key, down);
+        return RDInput.keyboardInput.CheckKeyState(key, state);
     }
 
     [Fact]
@@ -89,17 +100,28 @@ public class RuleTests
         Assert.Equal(beforeExpiry, floor.holdCompletion);
     }
 
-    [Fact]
-    public void GameworldHold_ReleasedEarlyThenAnotherPress_KillsAtOnce()
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void HoldReleasedEarlyThenAnotherPress_IsJudgedAtOnce_KillingOnGameworld(bool gameworld)
     {
         Reset();
+        Controller.gameworld = gameworld;
         PendingHoldRelease();
         Key(206, "L", true);
         Frame(210);
 
-        Assert.Equal("player died", Player.received.Last());
-        Assert.False(Player.alive);
-        Assert.Empty(Player.keyTimes);
+        if (gameworld)
+        {
+            Assert.Equal("player died", Player.received.Last());
+            Assert.False(Player.alive);
+            Assert.Empty(Player.keyTimes);
+            return;
+        }
+        Assert.Equal(3, Player.received.Count);
+        Assert.Equal("hold broken at 0.40 completion", Player.received[1]);
+        Assert.StartsWith("hit L", Player.received[2]);
+        Assert.True(Player.alive);
     }
 
     [Theory]
@@ -115,6 +137,20 @@ public class RuleTests
 
         Assert.Equal(0, InputDebounceManager.PendingEarlyHoldReleaseCount);
         Assert.True(InputDebounceManager.AsyncClearGeneration > generation);
+    }
+
+    [Theory]
+    [InlineData("Enabled")]
+    [InlineData("HoldBounceProtection")]
+    public void FileEdit_TurningTheFilterOrHoldProtectionOff_DropsThePendingHoldRelease(string entry)
+    {
+        Reset();
+        PendingHoldRelease();
+        AntiChatterConfig.Save();
+        File.WriteAllText(PrefsFile, File.ReadAllText(PrefsFile).Replace(entry + " = true", entry + " = false"));
+        MelonPreferences.Load();
+
+        Assert.Equal(0, InputDebounceManager.PendingEarlyHoldReleaseCount);
     }
 
     [Fact]
@@ -138,13 +174,7 @@ public class RuleTests
         Reset(async: false);
         AntiChatterConfig.ThresholdMs = 500;
         var keyboard = RDInput.keyboardInput;
-        bool Ask(bool down, ButtonState state)
-        {
-            Time.frameCount++;
-            UnityEngine.Input.EndFrame();
-            UnityEngine.Input.SetKey(KeyCode.Q, down);
-            return keyboard.CheckKeyState(KeyCode.Q, state);
-        }
+        bool Ask(bool down, ButtonState state) => AskSync(KeyCode.Q, down, state);
 
         Assert.True(Ask(true, ButtonState.WentDown));
         Assert.True(Ask(false, ButtonState.WentUp));
@@ -159,6 +189,35 @@ public class RuleTests
         Thread.Sleep(20);
         Assert.True(Ask(true, ButtonState.WentDown));
         Assert.True(keyboard.CheckKeyState(KeyCode.Q, ButtonState.Pressed));
+    }
+
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public void SyncResets_FocusLossOrPauseEndsTheSwallowOfAHeldKey(bool pause)
+    {
+        Reset(async: false);
+        AntiChatterConfig.ThresholdMs = 500;
+        // A key of its own for each case: the last accepted press of a key is never forgotten.
+        var key = pause ? KeyCode.E : KeyCode.R;
+        bool Ask(bool down, ButtonState state) => AskSync(key, down, state);
+
+        Assert.True(Ask(true, ButtonState.WentDown));
+        Ask(false, ButtonState.WentUp);
+        Assert.False(Ask(true, ButtonState.Pressed));
+        if (pause)
+        {
+            Controller.TogglePauseGame();
+            Controller.TogglePauseGame();
+        }
+        else
+        {
+            Application.isFocused = false;
+            Ask(true, ButtonState.Pressed);
+            Application.isFocused = true;
+        }
+
+        Assert.True(Ask(true, ButtonState.Pressed));
     }
 
     [Fact]
