@@ -170,13 +170,12 @@ public static class InputDebounceManager
     {
         // Uses a double ratio instead of long multiplication by 10,000,000, which could overflow
         // for large timestamps. A 10 MHz stopwatch gives a factor of 1.0.
-        return (long)(Stopwatch.GetTimestamp() * (10000000.0 / Stopwatch.Frequency));
+        return (long)(Stopwatch.GetTimestamp() * ((double)TimeSpan.TicksPerSecond / Stopwatch.Frequency));
     }
 
     private static bool HasSyncPendingEarlyHoldReleaseForKey(UnityEngine.KeyCode key)
     {
-        EarlyReleaseInfo info;
-        return TryGetEarliestSyncPendingEarlyRelease(key, out info);
+        return TryGetEarliestSyncPendingEarlyRelease(key, out _);
     }
 
     public static bool HasPendingEarlyHoldRelease(scrPlayer player)
@@ -705,8 +704,8 @@ public static class InputDebounceManager
         bool found = false;
         foreach (var kvp in PendingEarlyHoldReleases)
         {
-            var (player, kKeyId) = kvp.Key;
-            if (kKeyId.Equals(holdId) && player != null && player.alive && player.currFloor != null &&
+            var (player, keyId) = kvp.Key;
+            if (keyId.Equals(holdId) && player != null && player.alive && player.currFloor != null &&
                 player.currFloor.seqID == kvp.Value.FloorSeqId && kvp.Value.ReleaseTick < minReleaseTick)
             {
                 minReleaseTick = kvp.Value.ReleaseTick;
@@ -1017,11 +1016,12 @@ public static class InputDebounceManager
                     if (holdProtection && IsAsyncKeyInProtectedHold(rawKey) &&
                         AsyncLastReleaseTick.TryGetValue(rawKey, out long holdReleaseTick))
                     {
-                        // Example: release at 1,000,000, press at 1,150,000, threshold 300,000. tb
-                        // is 150,000, so 15 ms is recorded as blocked.
-                        long tb = tick - holdReleaseTick;
-                        // A negative tb, from out-of-order ticks, is not treated as bounce.
-                        if (tb >= 0 && tb < thresholdTicks)
+                        // Example: release at 1,000,000, press at 1,150,000, threshold 300,000.
+                        // ticksSinceRelease is 150,000, so 15 ms is recorded as blocked.
+                        long ticksSinceRelease = tick - holdReleaseTick;
+                        // A negative ticksSinceRelease, from out-of-order ticks, is not treated as
+                        // bounce.
+                        if (ticksSinceRelease >= 0 && ticksSinceRelease < thresholdTicks)
                         {
                             AsyncLogicallyDown.Add(rawKey);
                             AsyncLastReleaseTick.Remove(rawKey);
@@ -1034,7 +1034,7 @@ public static class InputDebounceManager
                             RemoveFromAsyncMask(AsyncInputManager.frameDependentKeyUpMask, asyncKeyCode);
                             // The delta recorded here is time since the release, not since the
                             // last press.
-                            RecordBlocked(ev.Label.ToString(), tb / (double)TicksPerMillisecond);
+                            RecordBlocked(ev.Label.ToString(), ticksSinceRelease / (double)TicksPerMillisecond);
                             continue;
                         }
                     }
@@ -1283,8 +1283,7 @@ public static class InputDebounceManager
             return;
         }
 
-        bool isMouse = IsMouseKey(key);
-        if (isMouse)
+        if (IsMouseKey(key))
         {
             // Mouse filtering disabled
             return;
@@ -1379,7 +1378,7 @@ public static class InputDebounceManager
                     }
                     // A swallowed press or a forced release makes the key read as not pressed.
                     if (SyncSuppressedDownKeys.Contains(key) ||
-                        (SyncForceReleaseFrame.TryGetValue(key, out int fFrame) && fFrame == currentFrame))
+                        (SyncForceReleaseFrame.TryGetValue(key, out int forceReleaseFrame) && forceReleaseFrame == currentFrame))
                     {
                         result = false;
                     }
@@ -1420,7 +1419,7 @@ public static class InputDebounceManager
                     }
                     // Mirrors Pressed: a suppressed or force-released key reads as released.
                     if (SyncSuppressedDownKeys.Contains(key) ||
-                        (SyncForceReleaseFrame.TryGetValue(key, out int fFrame) && fFrame == currentFrame))
+                        (SyncForceReleaseFrame.TryGetValue(key, out int forceReleaseFrame) && forceReleaseFrame == currentFrame))
                     {
                         result = true;
                     }
