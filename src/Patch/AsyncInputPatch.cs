@@ -180,7 +180,7 @@ namespace AntiChatter.Patch
         /// Keeps the controller's frame counters for the async-input warning up to date, because
         /// the original UpdateInput never runs while this prefix returns false.
         /// </summary>
-        private static void UpdateAsyncDefuncWarning(
+        private static void UpdateAsyncDefunctWarning(
             scrController controller,
             bool anyPressSeen)
         {
@@ -224,7 +224,7 @@ namespace AntiChatter.Patch
                     )
                     {
                         Debug.LogWarning(
-                            $"Async Input >> WARNING: Async input is not working properly!");
+                            "Async Input >> WARNING: Async input is not working properly!");
                         RDInputType_AsyncKeyboard.IncrementDefunctWarn();
                     }
                 }
@@ -297,7 +297,7 @@ namespace AntiChatter.Patch
                     _clearedWhileUnfocused = true;
                 }
 
-                UpdateAsyncDefuncWarning(__instance, false);
+                UpdateAsyncDefunctWarning(__instance, false);
                 ProcessKeyInputsDelegate(__instance, 0L);
                 InputDebounceManager.CurrentAsyncSimulationTick = 0L;
                 return false;
@@ -381,7 +381,7 @@ namespace AntiChatter.Patch
                 }
             }
 
-            UpdateAsyncDefuncWarning(__instance, anyPressSeen);
+            UpdateAsyncDefunctWarning(__instance, anyPressSeen);
 
             // Catches releases that expired after the last event but before the current frame
             // tick.
@@ -470,7 +470,7 @@ namespace AntiChatter.Patch
         [HarmonyPrefix]
         private static void ValidInputWasReleasedPrefix(
             scrPlayer __instance,
-            out (List<AnyKeyCode> keys, bool strictMode)? __state)
+            out (List<AnyKeyCode> keys, bool inProtectedBody)? __state)
         {
             // A null state makes the postfix do nothing. Stale early releases are cleaned up even
             // when protection is disabled.
@@ -496,8 +496,8 @@ namespace AntiChatter.Patch
             }
 
             bool inProtectedBody = InputDebounceManager.IsPlayerInProtectedHoldBody(__instance);
-            bool hadFutureRelease = InputDebounceManager.HasPendingEarlyHoldRelease(__instance);
-            if (!inProtectedBody && !hadFutureRelease)
+            bool hasPendingRelease = InputDebounceManager.HasPendingEarlyHoldRelease(__instance);
+            if (!inProtectedBody && !hasPendingRelease)
             {
                 return;
             }
@@ -511,7 +511,7 @@ namespace AntiChatter.Patch
         [HarmonyPostfix]
         private static void ValidInputWasReleasedPostfix(
             scrPlayer __instance,
-            (List<AnyKeyCode> keys, bool strictMode)? __state,
+            (List<AnyKeyCode> keys, bool inProtectedBody)? __state,
             ref bool __result)
         {
             if (
@@ -523,33 +523,33 @@ namespace AntiChatter.Patch
                 return;
             }
 
-            var (releasedHoldKeys, strictMode) = __state.Value;
-            if (releasedHoldKeys.Count == 0)
+            var (holdKeysBefore, inProtectedBody) = __state.Value;
+            if (holdKeysBefore.Count == 0)
             {
                 return;
             }
 
             long currentTick = InputDebounceManager.GetStopwatchTicks();
-            bool stillContainsReleasedKey = false;
+            bool anyHoldKeyReleased = false;
             bool handledAnyRelease = false;
-            bool failedFutureRelease = false;
+            bool anyReleaseUnhandled = false;
 
-            for (int i = 0; i < releasedHoldKeys.Count; i++)
+            for (int i = 0; i < holdKeysBefore.Count; i++)
             {
-                AnyKeyCode heldKey = releasedHoldKeys[i];
+                AnyKeyCode heldKey = holdKeysBefore[i];
                 // Null keys and keys still present were not released by the original.
                 if (heldKey.value == null || __instance.holdKeys.Contains(heldKey))
                 {
                     continue;
                 }
 
-                stillContainsReleasedKey = true;
+                anyHoldKeyReleased = true;
 
                 if (
                     InputDebounceManager.HandleHoldKeyReleaseCheck(
                         __instance,
                         heldKey,
-                        strictMode,
+                        inProtectedBody,
                         currentTick
                     )
                 )
@@ -560,13 +560,13 @@ namespace AntiChatter.Patch
                 }
                 else
                 {
-                    failedFutureRelease = true;
+                    anyReleaseUnhandled = true;
                 }
             }
 
             // The release is cancelled only if every removed key was handled. One failure lets the
             // release stand, even though handled keys were already put back.
-            if (stillContainsReleasedKey && handledAnyRelease && !failedFutureRelease)
+            if (anyHoldKeyReleased && handledAnyRelease && !anyReleaseUnhandled)
             {
                 __result = false;
             }
