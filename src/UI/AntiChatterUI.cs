@@ -98,8 +98,8 @@ public static class AntiChatterUI
         (_, RectTransform scrollContent) = O5Factory.ScrollView(ctx, parent);
 
         // Enable/disable toggle.
-        RectTransform r1 = O5Factory.Row(ctx, scrollContent);
-        _enableToggle = O5Factory.Toggle(ctx, r1, "antichatter_enabled", new O5ToggleOptions
+        RectTransform enableRow = O5Factory.Row(ctx, scrollContent);
+        _enableToggle = O5Factory.Toggle(ctx, enableRow, "antichatter_enabled", new O5ToggleOptions
         {
             DefaultValue = true,
             Value = AntiChatterConfig.Enabled,
@@ -109,16 +109,16 @@ public static class AntiChatterUI
                 AntiChatterConfig.Enabled = val;
                 AntiChatterConfig.Save();
 
-                ctx!.NotifyEnabledChanged(val);
+                ctx.NotifyEnabledChanged(val);
             }
         });
         O5Factory.AddToolTip(_enableToggle.Rect, ctx, () => LocalizationManager.Get("ui.enable_tooltip"));
 
         // Threshold slider (ms).
-        RectTransform r2 = O5Factory.Row(ctx, scrollContent);
+        RectTransform thresholdRow = O5Factory.Row(ctx, scrollContent);
         // Drag range is 0.5–100 ms, but typed values may go from 0.1 to 500 ms. Both are rounded
         // to one decimal, so typing 37.46 gives 37.5.
-        _thresholdSlider = O5Factory.Slider(ctx, r2, "antichatter_threshold_ms", new O5SliderOptions
+        _thresholdSlider = O5Factory.Slider(ctx, thresholdRow, "antichatter_threshold_ms", new O5SliderOptions
         {
             DefaultValue = 20.0,
             Min = 0.5,
@@ -147,8 +147,8 @@ public static class AntiChatterUI
         O5Factory.AddToolTip(_thresholdSlider.Rect, ctx, () => LocalizationManager.Get("ui.threshold_tooltip"));
 
         // Hold-bounce protection toggle.
-        RectTransform r3 = O5Factory.Row(ctx, scrollContent);
-        _holdBounceToggle = O5Factory.Toggle(ctx, r3, "antichatter_hold_bounce", new O5ToggleOptions
+        RectTransform holdBounceRow = O5Factory.Row(ctx, scrollContent);
+        _holdBounceToggle = O5Factory.Toggle(ctx, holdBounceRow, "antichatter_hold_bounce", new O5ToggleOptions
         {
             DefaultValue = true,
             Value = AntiChatterConfig.HoldBounceProtection,
@@ -163,14 +163,14 @@ public static class AntiChatterUI
         O5Factory.AddToolTip(_holdBounceToggle.Rect, ctx, () => LocalizationManager.Get("ui.hold_bounce_tooltip"));
 
         // Block counter badge.
-        RectTransform r4 = O5Factory.ControlBackground(ctx, scrollContent);
-        _statsLabel = O5Factory.ControlText(ctx, r4, ctx.Theme.FontSizeBody, false);
+        RectTransform statsBackground = O5Factory.ControlBackground(ctx, scrollContent);
+        _statsLabel = O5Factory.ControlText(ctx, statsBackground, ctx.Theme.FontSizeBody, false);
         // Forced because the cache does not hold this label's text yet.
         UpdateStatsLabelText(true);
 
         // Reset button.
-        RectTransform r5 = O5Factory.Row(ctx, scrollContent);
-        _resetButton = O5Factory.Button(ctx, r5, "antichatter_reset_stats", new O5ButtonOptions
+        RectTransform resetRow = O5Factory.Row(ctx, scrollContent);
+        _resetButton = O5Factory.Button(ctx, resetRow, "antichatter_reset_stats", new O5ButtonOptions
         {
             Text = LocalizationManager.Get("ui.reset_stats"),
             OnClick = () =>
@@ -182,8 +182,8 @@ public static class AntiChatterUI
         });
 
         // Version footer.
-        RectTransform r6 = O5Factory.Row(ctx, scrollContent, 22f);
-        _footerText = O5Factory.ControlText(ctx, r6, 13f, true);
+        RectTransform footerRow = O5Factory.Row(ctx, scrollContent, 22f);
+        _footerText = O5Factory.ControlText(ctx, footerRow, 13f, true);
         _footerText.alignment = TextAlignmentOptions.Center;
         _footerText.color = ctx.Theme.TextDim;
         _footerText.text = LocalizationManager.Get("ui.version", AntiChatterMod.ModVersion);
